@@ -753,7 +753,7 @@ namespace TelriNor
                 if (propValues.ContainsKey(prop))
                 {
                     p = propValues[prop];
-                    if (!needSave && !object.Equals(p.Value, value))
+                    if (!object.Equals(p.Value, value))
                         needSave = true;
                     else
                         return;

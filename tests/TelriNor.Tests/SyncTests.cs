@@ -102,7 +102,6 @@ namespace TelriNor.Tests
                 s.Serve("legislators.xml", Roster(Legislator(1, "Reyes", "555-0101"), Legislator(2, "Ortega", "555-0102"), Legislator(3, "Chavez", "555-0103")));
                 s.Click("Sync All Contacts");
                 s.Find(s.Contacts, "2").Fields.Single(f => f.Name == "LastName").Value = "Ortega-Diaz";
-                s.Find(s.Contacts, "1").Fields.Single(f => f.Name == "JobTitle" || f.Name == "LastName").Value = "Reyes";
 
                 s.Serve("legislators.xml", Roster(Legislator(1, "Reyes", "555-0111")));
                 s.Click("Sync All Contacts");
