@@ -1,6 +1,6 @@
 // Stand-in for Add-in Express (AddinExpress.MSO, a commercial library that is not served here).
 // It holds what TeldeMex Sync's AddinModule uses, and the calls a host makes on an add-in:
-// OnConnection, then OnStartupComplete, then OnBeginShutdown (stubs/Outlook makes them).
+// OnConnection, then OnStartupComplete, then OnBeginShutdown and Dispose (stubs/Outlook makes them).
 using System;
 using System.ComponentModel;
 
@@ -47,6 +47,14 @@ namespace AddinExpress.MSO
         public void OnBeginShutdown()
         {
             Raise(AddinBeginShutdown);
+        }
+
+        // On disconnection the host disposes the module, and with it the components in its container.
+        protected override void Dispose(bool disposing)
+        {
+            IContainer container = disposing ? GetContainer() : null;
+            if (container != null) container.Dispose();
+            base.Dispose(disposing);
         }
 
         private void Raise(ADXEvents_EventHandler handler)

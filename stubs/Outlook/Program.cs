@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using AddinExpress.MSO;
 
@@ -21,9 +22,15 @@ namespace OutlookStandIn
             var modules = Connect(Assembly.LoadFrom(args[0]), new OutlookApplication(Mailbox.Open(path)));
             var main = new Form { Text = "Outlook (stand-in)", ClientSize = new Size(480, 120) };
             main.Controls.Add(new Label { Text = "Mailbox: " + path, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter });
-            main.FormClosed += (s, e) => modules.ForEach(m => m.OnBeginShutdown());
+            main.FormClosed += (s, e) => modules.ForEach(m => { m.OnBeginShutdown(); m.Dispose(); });
             Application.Run(main);
+            // Mono's NotifyIcon does not join its container, so the add-in's tray icon is left to a finalizer that
+            // would hang or crash the exit once the X connection is gone: end the process here, as Outlook does.
+            _exit(0);
         }
+
+        [DllImport("libc")]
+        private static extern void _exit(int status);
 
         public static List<ADXAddinModule> Connect(Assembly addin, OutlookApplication application)
         {
