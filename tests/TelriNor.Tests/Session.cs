@@ -170,6 +170,7 @@ namespace TelriNor.Tests
             Tray.Visible = false;
             Addin.Dispose();
             Api.Dispose();
+            Directory.Delete(Dir, true);
         }
     }
 }
