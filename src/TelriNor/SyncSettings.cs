@@ -53,9 +53,10 @@ namespace TelriNor
 
         internal static SyncSettings Load()
         {
-            if (!File.Exists(GetFilePath()))
+            string path = GetFilePath();
+            if (!File.Exists(path))
                 return new SyncSettings();
-            using (var sr = new StreamReader(GetFilePath()))
+            using (var sr = new StreamReader(path))
             {
                 return (SyncSettings)new XmlSerializer(typeof(SyncSettings)).Deserialize(sr);
             }
@@ -90,10 +91,15 @@ namespace TelriNor
             return true;
         }
 
+        private FolderInfo[] Folders
+        {
+            get { return new[] { ContactFolder, CalendarFolder }; }
+        }
+
         public SyncSettings Resolve(Outlook.NameSpace ns)
         {
             Release();
-            foreach (var folder in new[] { ContactFolder, CalendarFolder })
+            foreach (var folder in Folders)
             {
                 if (string.IsNullOrEmpty(folder.EntryID))
                     continue;
@@ -111,7 +117,7 @@ namespace TelriNor
 
         public void Release()
         {
-            foreach (var folder in new[] { ContactFolder, CalendarFolder })
+            foreach (var folder in Folders)
             {
                 if (folder.FolderObj != null)
                 {
