@@ -425,7 +425,8 @@ namespace TelriNor
             }
             finally
             {
-                settings.Release();
+                if (settings != null)
+                    settings.Release();
             }
         }
 
