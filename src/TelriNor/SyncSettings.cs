@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using System.Xml.Serialization;
 using Outlook = Microsoft.Office.Interop.Outlook;
 
@@ -28,6 +30,8 @@ namespace TelriNor
         public int SyncForth = 90;
         public int AutoSyncMinutes;
         public DateTime LastSync;
+        // The password is saved encrypted for the current user (DPAPI), not in UserInfo; an older file holds it there.
+        public string ProtectedPassword;
 
         public static SyncSettings Current
         {
@@ -58,15 +62,30 @@ namespace TelriNor
                 return new SyncSettings();
             using (var sr = new StreamReader(path))
             {
-                return (SyncSettings)new XmlSerializer(typeof(SyncSettings)).Deserialize(sr);
+                var settings = (SyncSettings)new XmlSerializer(typeof(SyncSettings)).Deserialize(sr);
+                if (settings.ProtectedPassword != null)
+                    settings.UserInfo.Password = Encoding.UTF8.GetString(ProtectedData.Unprotect(
+                        Convert.FromBase64String(settings.ProtectedPassword), null, DataProtectionScope.CurrentUser));
+                return settings;
             }
         }
 
         public void Save()
         {
-            using (var sw = new StreamWriter(GetFilePath()))
+            UserInfo userInfo = UserInfo;
+            ProtectedPassword = userInfo.Password == null ? null : Convert.ToBase64String(ProtectedData.Protect(
+                Encoding.UTF8.GetBytes(userInfo.Password), null, DataProtectionScope.CurrentUser));
+            UserInfo.Password = null;
+            try
             {
-                new XmlSerializer(typeof(SyncSettings)).Serialize(sw, this);
+                using (var sw = new StreamWriter(GetFilePath()))
+                {
+                    new XmlSerializer(typeof(SyncSettings)).Serialize(sw, this);
+                }
+            }
+            finally
+            {
+                UserInfo = userInfo;
             }
         }
 

@@ -85,6 +85,7 @@ namespace TelriNor.Tests
             settings.Save();
             var read = SyncSettings.Load();
             Assert.Equal("secret", read.UserInfo.Password);
+            Assert.DoesNotContain("secret", File.ReadAllText(Path.Combine(SyncSettings.GetFolder(), "settings.xml")));
             Assert.Equal("E", read.CalendarFolder.EntryID);
             Assert.Equal("S", read.ContactFolder.StoreID);
             Assert.Equal(5, read.SyncBack);
