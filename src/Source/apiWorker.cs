@@ -28,7 +28,7 @@ namespace TelriNor
                 password = builder.ToString();
             }
 
-            return string.Format("http://www.service.example/outlookinteg/outlookapi.php?username={0}&password={1}&action={2}", UserInfo.UserName, password, action);
+            return string.Format("https://www.service.example/outlookinteg/outlookapi.php?username={0}&password={1}&action={2}", UserInfo.UserName, password, action);
         }
 
         private static WebClient GetClient()

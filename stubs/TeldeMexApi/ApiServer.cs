@@ -1,6 +1,8 @@
 // Stand-in for the TeldeMex web API (outlookapi.php) that apiWorker calls.
 // apiWorker's URL names the real server, so this listens on 127.0.0.1 as an HTTP proxy: start Outlook with
-// http_proxy=http://127.0.0.1:PORT and every request of the add-in arrives here.
+// http_proxy=http://127.0.0.1:PORT and every request of the add-in arrives here. Like the real API it answers over
+// HTTPS only: the proxy's CONNECT tunnel is served with teldemex.pfx, a certificate for www.service.example that the
+// user trusts once with `cert-sync --user data/teldemex.crt`.
 // Data folder: accounts.txt (one "user password" per line), legislators.xml (root Legislators), events.xml (root Events).
 // Usage: mono TeldeMexApi.exe [port, default 8080] [data folder, default the data folder beside the program]
 using System;
@@ -9,8 +11,10 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Xml.Linq;
@@ -21,10 +25,16 @@ namespace TeldeMexApi
     {
         private readonly TcpListener listener;
         private readonly string dataFolder;
+        private readonly X509Certificate2 certificate;
 
         public ApiServer(int port, string dataFolder)
         {
             this.dataFolder = dataFolder;
+            using (var pfx = new MemoryStream())
+            {
+                typeof(ApiServer).Assembly.GetManifestResourceStream("TeldeMexApi.teldemex.pfx").CopyTo(pfx);
+                certificate = new X509Certificate2(pfx.ToArray(), "");
+            }
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
@@ -57,14 +67,24 @@ namespace TeldeMexApi
                     return;
                 }
                 using (client)
-                using (var stream = client.GetStream())
+                try
                 {
-                    var reader = new StreamReader(stream, Encoding.ASCII);
-                    string[] requestLine = (reader.ReadLine() ?? "").Split(' ');
-                    while (!string.IsNullOrEmpty(reader.ReadLine())) { }
+                    Stream stream = client.GetStream();
+                    string[] requestLine = ReadRequest(stream);
+                    bool secure = requestLine[0] == "CONNECT";
+                    if (secure)
+                    {
+                        Write(stream, Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n"));
+                        var ssl = new SslStream(stream);
+                        ssl.AuthenticateAsServer(certificate);
+                        stream = ssl;
+                        requestLine = ReadRequest(stream);
+                    }
                     string body;
                     try
                     {
+                        if (!secure)
+                            throw new NotSupportedException("the API answers over HTTPS only");
                         body = Answer(new Uri(new Uri("http://localhost/"), requestLine.Length > 1 ? requestLine[1] : "/"));
                     }
                     catch (Exception ex)
@@ -74,10 +94,28 @@ namespace TeldeMexApi
                     byte[] content = Encoding.UTF8.GetBytes(body);
                     byte[] head = Encoding.ASCII.GetBytes(string.Format(
                         "HTTP/1.1 200 OK\r\nContent-Type: text/xml; charset=utf-8\r\nContent-Length: {0}\r\nConnection: close\r\n\r\n", content.Length));
-                    stream.Write(head, 0, head.Length);
-                    stream.Write(content, 0, content.Length);
+                    Write(stream, head);
+                    Write(stream, content);
+                    stream.Close();
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("{0} connection dropped: {1}", DateTime.Now, ex.Message);
                 }
             }
+        }
+
+        private static string[] ReadRequest(Stream stream)
+        {
+            var reader = new StreamReader(stream, Encoding.ASCII);
+            string[] requestLine = (reader.ReadLine() ?? "").Split(' ');
+            while (!string.IsNullOrEmpty(reader.ReadLine())) { }
+            return requestLine;
+        }
+
+        private static void Write(Stream stream, byte[] bytes)
+        {
+            stream.Write(bytes, 0, bytes.Length);
         }
 
         public string Answer(Uri url)

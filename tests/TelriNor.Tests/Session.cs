@@ -24,6 +24,8 @@ namespace TelriNor.Tests
         static Session()
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "telrinor-tests-" + Guid.NewGuid().ToString("N")));
+            // The API stand-in answers over HTTPS only: trust its certificate as its user does.
+            Process.Start(new ProcessStartInfo("cert-sync", "--quiet --user data/teldemex.crt") { UseShellExecute = false, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory }).WaitForExit();
             var ui = new Thread(() =>
             {
                 SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
