@@ -25,7 +25,7 @@ namespace TelriNor
         private ToolStripMenuItem tsOptions;
         private System.Windows.Forms.Timer tmrRollSync;
         private System.ComponentModel.BackgroundWorker bgSync;
-        private System.Windows.Forms.Timer timer1;
+        private System.Windows.Forms.Timer tmrAutoSync;
         private ToolStripMenuItem tsRunContactsOnly;
         private ToolStripMenuItem tsRunEventsOnly;
         private ToolStripSeparator toolStripSeparator1;
@@ -44,7 +44,7 @@ namespace TelriNor
             this.tmrRollSync = new System.Windows.Forms.Timer(this.components);
             this.bgSync = new System.ComponentModel.BackgroundWorker();
             this.notifyIcon1 = new NotifyIcon(this.components);
-            this.timer1 = new System.Windows.Forms.Timer(this.components);
+            this.tmrAutoSync = new System.Windows.Forms.Timer(this.components);
             this.contextMenuStrip1.SuspendLayout();
             // 
             // contextMenuStrip1
@@ -105,10 +105,10 @@ namespace TelriNor
             this.notifyIcon1.Text = "TeldeMex Sync Options";
             this.notifyIcon1.MouseDoubleClick += new MouseEventHandler(this.notifyIcon1_MouseDoubleClick);
             // 
-            // timer1
+            // tmrAutoSync
             // 
-            this.timer1.Interval = 60000;
-            this.timer1.Tick += new EventHandler(this.timer1_Tick);
+            this.tmrAutoSync.Interval = 60000;
+            this.tmrAutoSync.Tick += new EventHandler(this.tmrAutoSync_Tick);
             // 
             // AddinModule
             // 
@@ -205,7 +205,7 @@ namespace TelriNor
             };
             OnSyncModeChanged(SyncMode.Initialize);
             this.notifyIcon1.Visible = true;
-            this.timer1.Enabled = true;
+            this.tmrAutoSync.Enabled = true;
         }
 
         private void contextMenuStrip1_ItemClicked(object sender, ToolStripItemClickedEventArgs e)
@@ -288,21 +288,21 @@ namespace TelriNor
                     return;
                 }
 
-                SyncOption sync1 = SyncOption.None;
+                SyncOption options = SyncOption.None;
                 if (syncContacts)
                 {
-                    sync1 |= SyncOption.Contacts;
+                    options |= SyncOption.Contacts;
                 }
                 if (syncCalendar)
                 {
-                    sync1 |= SyncOption.Events;
+                    options |= SyncOption.Events;
                 }
-                if (bgSync.IsBusy || sync1 == SyncOption.None) return;
+                if (bgSync.IsBusy || options == SyncOption.None) return;
 
                 OnSyncModeChanged(SyncMode.Start);
                 var arg = new SyncArgsRun
                 {
-                    Options = sync1,
+                    Options = options,
                     EventDates = new DateRange
                     {
                         First = DateTime.Today.AddDays(-settings.SyncBack),
@@ -1083,7 +1083,7 @@ namespace TelriNor
             RunSync(SyncOption.Contacts | SyncOption.Events); // double click
         }
 
-        private void timer1_Tick(object sender, EventArgs e)
+        private void tmrAutoSync_Tick(object sender, EventArgs e)
         {
             if (!this.bgSync.IsBusy)
             {
@@ -1097,7 +1097,7 @@ namespace TelriNor
 
         private void AddinModule_AddinBeginShutdown(object sender, EventArgs e)
         {
-            this.timer1.Enabled = false;
+            this.tmrAutoSync.Enabled = false;
         }
     }
 }

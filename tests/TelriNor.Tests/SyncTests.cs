@@ -83,7 +83,7 @@ namespace TelriNor.Tests
                 s.Serve("legislators.xml", Roster(Legislator(1, "Reyes", "555-0101")));
                 s.Serve("events.xml", Events());
                 s.Settings.AutoSyncMinutes = 60;
-                var tick = typeof(AddinModule).GetMethod("timer1_Tick", BindingFlags.Instance | BindingFlags.NonPublic);
+                var tick = typeof(AddinModule).GetMethod("tmrAutoSync_Tick", BindingFlags.Instance | BindingFlags.NonPublic);
                 s.Run(() => tick.Invoke(s.Addin, new object[] { null, EventArgs.Empty }));
                 Assert.Single(s.Contacts.Items);
                 Assert.True(DateTime.Now - SyncSettings.Load().LastSync < TimeSpan.FromMinutes(1));
