@@ -168,7 +168,7 @@ namespace TelriNor
         // occurs when the Add-in is initializing
         private void AddinModule_AddinInitialize(object sender, EventArgs e)
         {
-            notifyIcon1.Icon = Properties.Resources.File1;
+            notifyIcon1.Icon = Properties.Resources.TrayIcon1;
 #if DEBUG
             System.Diagnostics.Trace.Listeners.Add(new MsgBoxListener());
 #else
@@ -194,14 +194,14 @@ namespace TelriNor
         private void AddinModule_AddinStartupComplete(object sender, EventArgs e)
         {
             this.animatedIcons = new[] {
-                Properties.Resources.File1,
-                Properties.Resources.File2,
-                Properties.Resources.File3,
-                Properties.Resources.File4,
-                Properties.Resources.File5,
-                Properties.Resources.File6,
-                Properties.Resources.File7,
-                Properties.Resources.File8,
+                Properties.Resources.TrayIcon1,
+                Properties.Resources.TrayIcon2,
+                Properties.Resources.TrayIcon3,
+                Properties.Resources.TrayIcon4,
+                Properties.Resources.TrayIcon5,
+                Properties.Resources.TrayIcon6,
+                Properties.Resources.TrayIcon7,
+                Properties.Resources.TrayIcon8,
             };
             OnSyncModeChanged(SyncMode.Initialize);
             this.notifyIcon1.Visible = true;
@@ -1014,7 +1014,7 @@ namespace TelriNor
         private void OnSyncEnded()
         {
             OnSyncModeChanged(SyncMode.Initialize);
-            this.notifyIcon1.Icon = Properties.Resources.File1;
+            this.notifyIcon1.Icon = Properties.Resources.TrayIcon1;
         }
         void OnSyncResult(SyncResult result)
         {
