@@ -933,8 +933,7 @@ namespace TelriNor
                 W item;
                 if (!itemsByID.ContainsKey(pair.Key))
                 {
-                    var objRaw = items.Add(itemType);
-                    item = factory((T)(object)objRaw);
+                    item = factory((T)items.Add(itemType));
                 }
                 else
                 {
@@ -1074,7 +1073,7 @@ namespace TelriNor
         private int iconShownIdx;
         private void tmrRollSync_Tick(object sender, EventArgs e)
         {
-            this.iconShownIdx = (++this.iconShownIdx) % this.animatedIcons.Length;
+            this.iconShownIdx = (this.iconShownIdx + 1) % this.animatedIcons.Length;
             this.notifyIcon1.Icon = this.animatedIcons[this.iconShownIdx];
         }
 
@@ -1087,8 +1086,7 @@ namespace TelriNor
         {
             if (!this.bgSync.IsBusy)
             {
-                SyncSettings settings = SyncSettings.Current;
-                if (settings.NeedAutoSync())
+                if (SyncSettings.Current.NeedAutoSync())
                 {
                     RunSync(SyncOption.Contacts | SyncOption.Events);
                 }

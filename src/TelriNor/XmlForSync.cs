@@ -1350,7 +1350,7 @@ namespace TelriNor
             set
             {
                 this.dateTime = value;
-                this.startDate = startDate = XmlContact.GetDate(value);
+                this.startDate = XmlContact.GetDate(value);
             }
         }
 
