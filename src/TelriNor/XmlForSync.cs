@@ -951,7 +951,7 @@ namespace TelriNor
             }
         }
 
-        public Microsoft.Office.Interop.Outlook.OlGender Gender
+        public OlGender Gender
         {
             get
             {
